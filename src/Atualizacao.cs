@@ -61,7 +61,7 @@ namespace MagoInstalador
                 try
                 {
                     System.Diagnostics.Process.Start(new ProcessStartInfo(
-                        Path.Combine(pasta, "Mago dos Canais.exe"))
+                        Path.Combine(pasta, Programa.EXE_DO_APP))
                     { WorkingDirectory = pasta });
                 }
                 catch (Exception e) { Registro.Log("reabrir: " + e.Message); }
@@ -128,7 +128,7 @@ namespace MagoInstalador
         {
             // Matching ignores case, as Windows paths do.
             var queficam = new HashSet<string>(
-                m.Arquivos.Select(f => f.Caminho.Replace('/', '\\')),
+                m.Arquivos.Select(f => f.Caminho.Replace('/', Path.DirectorySeparatorChar)),
                 StringComparer.OrdinalIgnoreCase);
             // Only app and runtime are swept, so files elsewhere in pasta are never removed.
             foreach (var pasta2 in new[] { "app", "runtime" })
@@ -165,7 +165,7 @@ namespace MagoInstalador
 
         private static string Dentro(string pasta, string rel)
         {
-            var raiz = Path.GetFullPath(pasta).TrimEnd('\\') + "\\";
+            var raiz = Path.GetFullPath(pasta).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var cheio = Path.GetFullPath(Path.Combine(pasta, rel));
             if (!cheio.StartsWith(raiz, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("caminho fora da pasta (" + rel + ")");

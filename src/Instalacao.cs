@@ -147,12 +147,12 @@ namespace MagoInstalador
 
         /// <summary>
         /// Resolves rel under pasta and rejects paths that end up outside it, such as ones built
-        /// with "..". The trailing backslash keeps a sibling like "pasta2" from passing the prefix
+        /// with "..". The trailing separator keeps a sibling like "pasta2" from passing the prefix
         /// test.
         /// </summary>
         private static string Dentro(string pasta, string rel)
         {
-            var raiz = Path.GetFullPath(pasta).TrimEnd('\\') + "\\";
+            var raiz = Path.GetFullPath(pasta).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var cheio = Path.GetFullPath(Path.Combine(pasta, rel));
             if (!cheio.StartsWith(raiz, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("caminho fora da pasta (" + rel + ")");

@@ -55,8 +55,15 @@ namespace MagoInstalador
 
             if (desinstalar && RodarDeFora(args))
                 return 0;
+            return AbrirJanela(desinstalar, Opcao(todos, "--pasta=") ?? PastaInstalada() ?? PastaPadrao());
+        }
+
+        // A janela fica num método à parte: o WPF só é carregado quando ela abre,
+        // e os modos sem janela (--atualizar) rodam onde ele não existe.
+        private static int AbrirJanela(bool desinstalar, string pasta)
+        {
             var aplicacao = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
-            var janela = new JanelaDoMago(desinstalar, Opcao(todos, "--pasta=") ?? PastaInstalada() ?? PastaPadrao());
+            var janela = new JanelaDoMago(desinstalar, pasta);
             aplicacao.MainWindow = janela;
             janela.Show();
             return aplicacao.Run();
