@@ -192,9 +192,9 @@ namespace MagoInstalador
                     // it.
                     dynamic sh = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
                     dynamic sc = sh.CreateShortcut(caminho);
-                    sc.TargetPath = Path.Combine(pasta, "Mago dos Canais.exe");
+                    sc.TargetPath = Path.Combine(pasta, Programa.EXE_DO_APP);
                     sc.WorkingDirectory = pasta;
-                    sc.IconLocation = Path.Combine(pasta, "Mago dos Canais.exe") + ",0";
+                    sc.IconLocation = Path.Combine(pasta, Programa.EXE_DO_APP) + ",0";
                     sc.Description = "Filmes, séries, canais e muito mais";
                     sc.Save();
                 }
@@ -204,14 +204,14 @@ namespace MagoInstalador
 
         public static void RegistrarNoWindows(string pasta, Manifesto m)
         {
-            const string chave = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\MagoDosCanais";
+            const string chave = Programa.CHAVE_DESINSTALAR;
             // The key is per user under CurrentUser, so no elevation is needed. CreateSubKey also
             // opens the key if it already exists, which lets updates rewrite the values.
             using var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(chave)!;
             k.SetValue("DisplayName", "Mago Plus");
             k.SetValue("DisplayVersion", m.Versao);
             k.SetValue("Publisher", "Mago Plus");
-            k.SetValue("DisplayIcon", Path.Combine(pasta, "Mago dos Canais.exe"));
+            k.SetValue("DisplayIcon", Path.Combine(pasta, Programa.EXE_DO_APP));
             k.SetValue("InstallLocation", pasta);
             k.SetValue("UninstallString", Programa.Aspas(Path.Combine(pasta, "Mago Instalador.exe")) + " --desinstalar");
             // EstimatedSize is in kilobytes, so m.Total is divided by 1024. For example, 52428800
@@ -236,14 +236,14 @@ namespace MagoInstalador
             }
             // Passing false means a missing key does not throw.
             try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(
-                @"Software\Microsoft\Windows\CurrentVersion\Uninstall\MagoDosCanais", false); }
+                Programa.CHAVE_DESINSTALAR, false); }
             catch { }
             // User data under ApplicationData is removed only when asked. By default it survives
             // uninstall.
             if (apagarDados)
             {
                 var appdata = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                    "MagoDosCanais");
+                    Programa.NOME);
                 try { if (Directory.Exists(appdata)) Directory.Delete(appdata, true); }
                 catch (Exception e) { Registro.Log("dados: " + e.Message); }
             }

@@ -424,8 +424,8 @@ namespace MagoInstalador
                 if (escolha.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
                 string escolhida = escolha.SelectedPath;
                 // se pegou uma pasta que não é a do Mago, usa uma dentro dela
-                if (!string.Equals(System.IO.Path.GetFileName(escolhida), "Mago dos Canais", StringComparison.OrdinalIgnoreCase))
-                    escolhida = System.IO.Path.Combine(escolhida, "Mago dos Canais");
+                if (!string.Equals(System.IO.Path.GetFileName(escolhida), Programa.NOME, StringComparison.OrdinalIgnoreCase))
+                    escolhida = System.IO.Path.Combine(escolhida, Programa.NOME);
                 pasta = escolhida;
                 AtualizarTextoDaPasta();
             }
@@ -726,7 +726,7 @@ namespace MagoInstalador
         {
             try
             {
-                var p = new ProcessStartInfo(System.IO.Path.Combine(pasta, "Mago dos Canais.exe"));
+                var p = new ProcessStartInfo(System.IO.Path.Combine(pasta, Programa.EXE_DO_APP));
                 p.WorkingDirectory = pasta;
                 Process.Start(p);
             }

@@ -67,6 +67,28 @@ namespace MagoInstalador.Testes
         }
 
         [Fact]
+        public void AchaAPastaEscolhidaEDesinstalaDela()
+        {
+            Assert.NotEqual(Programa.PastaPadrao(), destino);
+            Instalar();
+            Assert.Equal(destino, Programa.PastaInstalada());
+
+            var dados = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Programa.NOME, "dados.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(dados));
+            File.WriteAllText(dados, "perfis");
+
+            Instalacao.Desinstalar(destino, false);
+            Assert.False(Directory.Exists(destino));
+            Assert.Null(Programa.PastaInstalada());
+            Assert.True(File.Exists(dados));
+
+            Instalar();
+            Instalacao.Desinstalar(destino, true);
+            Assert.Null(Programa.PastaInstalada());
+            Assert.False(File.Exists(dados));
+        }
+
+        [Fact]
         public void DeNovoSoBaixaOQueMudouETiraASobra()
         {
             var m = Instalar();
