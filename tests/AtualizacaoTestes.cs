@@ -28,7 +28,7 @@ namespace MagoInstalador.Testes
 
         string Ler(string rel) => File.ReadAllText(Path.Combine(pasta, rel));
 
-        // Edição 1 instalada: a, b e velho em app/.
+        // A edição dada instalada: a, b e velho em app/.
         void Instalada(long edicao)
         {
             Escrever("versao.json", Versao(edicao, "app/a.txt", "app/b.txt", "app/velho.txt"));
