@@ -72,6 +72,7 @@ namespace MagoInstalador
                         int pedidoDoServidor;
                         if (int.TryParse(parte.Headers["Retry-After"], out pedidoDoServidor) && pedidoDoServidor > 0)
                             wait = Math.Min(pedidoDoServidor, 120);
+                        parte.Close();
                         Registro.Log("servidor ocupado (" + recusa + ") em " + nome + ": esperando " + wait + " s");
                         aviso("O servidor pediu um minutinho — já continua");
                         for (int i = 0; i < wait * 10 && !cancelado(); i++) System.Threading.Thread.Sleep(100);
@@ -80,6 +81,7 @@ namespace MagoInstalador
 
                     Registro.Log("falha baixando " + nome + " (tentativa " + (falhas + 1) + "): " + e.Message);
                     if (++falhas >= 3) throw;
+                    if (parte != null) parte.Close();
                     System.Threading.Thread.Sleep(1500 * falhas);
                 }
             }

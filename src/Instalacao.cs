@@ -228,11 +228,11 @@ namespace MagoInstalador
                 try { if (File.Exists(atalho)) File.Delete(atalho); } catch { }
 
             // Up to ten tries, 500 ms apart, give about five seconds for the folder to be
-            // released.
+            // released. The last failure is passed on to the caller.
             for (int i = 0; i < 10 && Directory.Exists(pasta); i++)
             {
                 try { Directory.Delete(pasta, true); }
-                catch { System.Threading.Thread.Sleep(500); }
+                catch { if (i == 9) throw; System.Threading.Thread.Sleep(500); }
             }
             // Passing false means a missing key does not throw.
             try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(

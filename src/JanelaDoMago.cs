@@ -434,6 +434,8 @@ namespace MagoInstalador
         FrameworkElement TelaProgresso()
         {
             var p = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(90, -10, 90, 0) };
+            // This screen has no main button, so Enter does nothing while the work runs.
+            botaoPrincipal = null;
 
             var cabeca = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 18) };
             var icone = ImagemDoLogo(44);
@@ -750,13 +752,27 @@ namespace MagoInstalador
             string alvo = pasta;
             Mostrar(TelaProgresso());
             // Uninstall reports no real progress, so the bar is set to a fixed 30% while the work
-            // runs.
+            // runs. The layout runs first, so the track already has its width.
+            UpdateLayout();
             Progresso("Tirando o Mago do PC", 0.3);
             new Thread(delegate ()
             {
-                // No exception handling here, unlike the install thread. The finished screen
-                // follows only if Desinstalar returns normally.
-                Instalacao.Desinstalar(alvo, dados);
+                // The finished screen follows only if Desinstalar returns normally; otherwise the
+                // error screen offers to try again.
+                try
+                {
+                    Instalacao.Desinstalar(alvo, dados);
+                }
+                catch (Exception e)
+                {
+                    Registro.Log("desinstalar: " + e);
+                    NaTela(() =>
+                    {
+                        trabalhando = false;
+                        Mostrar(TelaErro("Algo atrapalhou a desinstalação (" + e.Message + "). Tente de novo.", "Tentar de novo", Desinstalar));
+                    });
+                    return;
+                }
                 NaTela(() =>
                 {
                     trabalhando = false;

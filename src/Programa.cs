@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows;
 
 namespace MagoInstalador
@@ -116,7 +117,9 @@ namespace MagoInstalador
 
         public static string Aspas(string s)
         {
-            return "\"" + s.Replace("\"", "\\\"") + "\"";
+            // Barras antes de uma aspa, e as do fim, vão dobradas: senão escapam a aspa.
+            s = Regex.Replace(s, @"(\\*)""", @"$1$1\""");
+            return "\"" + Regex.Replace(s, @"(\\+)$", "$1$1") + "\"";
         }
 
         public static string PastaPadrao()
@@ -142,16 +145,21 @@ namespace MagoInstalador
             // Só conta quem está rodando desta pasta — de outra pasta qualquer
             // não é este app, e trocar os arquivos daqui mesmo assim é seguro.
             var exe = Path.Combine(pasta, EXE_DO_APP);
-            foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(EXE_DO_APP)))
+            var processos = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(EXE_DO_APP));
+            try
             {
-                try
+                foreach (var p in processos)
                 {
-                    if (string.Equals(p.MainModule.FileName, exe, StringComparison.OrdinalIgnoreCase))
-                        return true;
+                    try
+                    {
+                        if (string.Equals(p.MainModule.FileName, exe, StringComparison.OrdinalIgnoreCase))
+                            return true;
+                    }
+                    catch { return true; } // não deu para verificar: não arrisca
                 }
-                catch { return true; } // não deu para verificar: não arrisca
+                return false;
             }
-            return false;
+            finally { foreach (var p in processos) p.Dispose(); }
         }
     }
 }
