@@ -29,7 +29,7 @@ namespace MagoInstalador
         {
             // O servidor recusa protocolo antigo: sem isto a primeira conexão
             // falharia com "canal seguro", sem relação nenhuma com o que é.
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType)(0x0400 | 0x0800 | 0x3000);
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
 
             var todos = new List<string>(args);
 
