@@ -51,7 +51,7 @@ namespace MagoInstalador
                 new System.Text.UTF8Encoding(false));
 
             // O instalador vai junto: a próxima atualização é a partir do app.
-            var atual = Path.Combine(pasta, "Mago Instalador.exe");
+            var atual = Path.Combine(pasta, Programa.EXE_DO_INSTALADOR);
             // The copy is skipped when the running installer already is that file, since copying a
             // file onto itself would fail.
             if (!File.Exists(atual) && !string.Equals(este, atual, StringComparison.OrdinalIgnoreCase))
@@ -213,7 +213,7 @@ namespace MagoInstalador
             k.SetValue("Publisher", "Mago Plus");
             k.SetValue("DisplayIcon", Path.Combine(pasta, Programa.EXE_DO_APP));
             k.SetValue("InstallLocation", pasta);
-            k.SetValue("UninstallString", Programa.Aspas(Path.Combine(pasta, "Mago Instalador.exe")) + " --desinstalar");
+            k.SetValue("UninstallString", Programa.Aspas(Path.Combine(pasta, Programa.EXE_DO_INSTALADOR)) + " --desinstalar");
             // EstimatedSize is in kilobytes, so m.Total is divided by 1024. For example, 52428800
             // bytes gives 51200.
             k.SetValue("EstimatedSize", (int)(m.Total / 1024), Microsoft.Win32.RegistryValueKind.DWord);

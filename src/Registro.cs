@@ -10,7 +10,7 @@ namespace MagoInstalador
         {
             try
             {
-                var pasta = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BraveNex");
+                var pasta = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Programa.NOME);
                 Directory.CreateDirectory(pasta);
                 lock (trava)
                     File.AppendAllText(Path.Combine(pasta, "instalador.log"),
