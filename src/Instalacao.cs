@@ -26,11 +26,11 @@ namespace MagoInstalador
             {
                 var caminho = Dentro(pasta, f.Caminho.Replace('/', '\\'));
                 // O instalador não troca o próprio arquivo no meio da instalação.
-                bool este_arquivo = string.Equals(Path.GetFullPath(caminho), este,
+                bool esteArquivo = string.Equals(Path.GetFullPath(caminho), este,
                     StringComparison.OrdinalIgnoreCase);
                 // Comparing against the full path of the running executable keeps the installer
                 // from overwriting itself while it runs from inside pasta.
-                if (este_arquivo) continue;
+                if (esteArquivo) continue;
 
                 // The size check comes first so the hash is only computed for files whose length
                 // already matches.
@@ -39,7 +39,7 @@ namespace MagoInstalador
                 faltam.Add(f);
             }
 
-            Baixar_(m, faltam, pasta, progresso, cancelado);
+            BaixarOsQueFaltam(m, faltam, pasta, progresso, cancelado);
 
             progresso("Arrumando os últimos detalhes", 1);
             // With a null third argument, leftover files under app and runtime are deleted rather
@@ -62,7 +62,7 @@ namespace MagoInstalador
             Registro.Log($"instalado {m.Versao} ({m.Edicao}) em {pasta}; baixados {faltam.Count} arquivos");
         }
 
-        private static void Baixar_(Manifesto m, List<Arquivo> faltam, string pasta,
+        private static void BaixarOsQueFaltam(Manifesto m, List<Arquivo> faltam, string pasta,
             Action<string, double> progresso, Func<bool> cancelado)
         {
             var pacotes = new Dictionary<string, Pacote>();
@@ -102,33 +102,33 @@ namespace MagoInstalador
             {
                 etapa = "Trazendo as peças do app";
                 // Packages go into the .baixando folder inside pasta, which is removed at the end.
-                var zip_dele = Dentro(lado, grupo.Key + ".zip");
-                Baixar.Um(grupo.Key + ".bin", grupo.Key, false, zip_dele, AoAndar, cancelado, AoMudar);
-                using (var zip = new ZipArchive(File.OpenRead(zip_dele), ZipArchiveMode.Read))
+                var zipDoPacote = Dentro(lado, grupo.Key + ".zip");
+                Baixar.Um(grupo.Key + ".bin", grupo.Key, false, zipDoPacote, AoAndar, cancelado, AoMudar);
+                using (var zip = new ZipArchive(File.OpenRead(zipDoPacote), ZipArchiveMode.Read))
                 {
                     foreach (var f in grupo.Value)
                     {
                         // Entries inside a package are named by file hash, not by path.
                         var entrada = zip.GetEntry(f.Hash);
                         if (entrada == null) throw new IOException("pacote sem " + f.Caminho);
-                        var campo = Dentro(pasta, f.Caminho.Replace('/', '\\'));
-                        Directory.CreateDirectory(Path.GetDirectoryName(campo)!);
+                        var destino = Dentro(pasta, f.Caminho.Replace('/', '\\'));
+                        Directory.CreateDirectory(Path.GetDirectoryName(destino));
                         // The file is extracted next to its destination under a .baixando suffix
                         // and only replaces the real file after its hash matches. A bad copy
                         // therefore never takes the place of a good file.
-                        var aparte = campo + ".baixando";
-                        using (var dentro_zip = entrada.Open())
-                        using (var saida = File.Create(aparte)) dentro_zip.CopyTo(saida);
+                        var aparte = destino + ".baixando";
+                        using (var daEntrada = entrada.Open())
+                        using (var saida = File.Create(aparte)) daEntrada.CopyTo(saida);
                         if (Hash.DoArquivo(aparte) != f.Hash)
                         {
                             File.Delete(aparte);
                             throw new IOException("arquivo veio diferente (" + f.Caminho + ")");
                         }
-                        if (File.Exists(campo)) File.Delete(campo);
-                        File.Move(aparte, campo);
+                        if (File.Exists(destino)) File.Delete(destino);
+                        File.Move(aparte, destino);
                     }
                 }
-                File.Delete(zip_dele);
+                File.Delete(zipDoPacote);
             }
 
             foreach (var f in soltos)
@@ -190,7 +190,7 @@ namespace MagoInstalador
                 {
                     // A shortcut that fails is only logged, so the install still completes without
                     // it.
-                    dynamic sh = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
+                    dynamic sh = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
                     dynamic sc = sh.CreateShortcut(caminho);
                     sc.TargetPath = Path.Combine(pasta, Programa.EXE_DO_APP);
                     sc.WorkingDirectory = pasta;
@@ -204,10 +204,9 @@ namespace MagoInstalador
 
         public static void RegistrarNoWindows(string pasta, Manifesto m)
         {
-            const string chave = Programa.CHAVE_DESINSTALAR;
             // The key is per user under CurrentUser, so no elevation is needed. CreateSubKey also
             // opens the key if it already exists, which lets updates rewrite the values.
-            using var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(chave)!;
+            using var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Programa.CHAVE_DESINSTALAR);
             k.SetValue("DisplayName", "Mago Plus");
             k.SetValue("DisplayVersion", m.Versao);
             k.SetValue("Publisher", "Mago Plus");
