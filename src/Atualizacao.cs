@@ -29,7 +29,7 @@ namespace MagoInstalador
                 // The wait is capped at two minutes. A pid that no longer exists throws, and that
                 // is treated as already closed.
                 if (pid > 0)
-                    System.Diagnostics.Process.GetProcessById(pid).WaitForExit(120000);
+                    Process.GetProcessById(pid).WaitForExit(120000);
             }
             catch { /* já fechou */ }
             // O sistema demora um pouco pra soltar os arquivos.
@@ -60,7 +60,7 @@ namespace MagoInstalador
             {
                 try
                 {
-                    System.Diagnostics.Process.Start(new ProcessStartInfo(
+                    Process.Start(new ProcessStartInfo(
                         Path.Combine(pasta, Programa.EXE_DO_APP))
                     { WorkingDirectory = pasta });
                 }
@@ -131,9 +131,9 @@ namespace MagoInstalador
                 m.Arquivos.Select(f => f.Caminho.Replace('/', Path.DirectorySeparatorChar)),
                 StringComparer.OrdinalIgnoreCase);
             // Only app and runtime are swept, so files elsewhere in pasta are never removed.
-            foreach (var pasta2 in new[] { "app", "runtime" })
+            foreach (var subpasta in new[] { "app", "runtime" })
             {
-                var dir = Path.Combine(pasta, pasta2);
+                var dir = Path.Combine(pasta, subpasta);
                 if (!Directory.Exists(dir)) continue;
                 foreach (var arq in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
                 {
@@ -148,7 +148,7 @@ namespace MagoInstalador
         /// <summary>O antivírus as vezes segura o arquivo um pouco.</summary>
         private static void Mover(string de, string para)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(para)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(para));
             // Up to 21 tries, 250 ms apart. After the twentieth retry the exception propagates.
             for (int tent = 0; ; tent++)
             {

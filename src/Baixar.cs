@@ -63,25 +63,25 @@ namespace MagoInstalador
                     // PARTE do `falhas` de erro de conexão, e o acúmulo tem
                     // teto: oito avisos já bastam para dizer "agora não".
                     var falhaWeb = e as WebException;
-                    var parte = falhaWeb == null ? null : falhaWeb.Response as HttpWebResponse;
-                    var recusa = parte != null ? (int)parte.StatusCode : 0;
+                    var resposta = falhaWeb == null ? null : falhaWeb.Response as HttpWebResponse;
+                    var recusa = resposta != null ? (int)resposta.StatusCode : 0;
                     if (recusa == 429 || recusa == 503)
                     {
                         if (++recusados > 8) throw;
-                        int wait = 20 * recusados;
+                        int espera = 20 * recusados;
                         int pedidoDoServidor;
-                        if (int.TryParse(parte.Headers["Retry-After"], out pedidoDoServidor) && pedidoDoServidor > 0)
-                            wait = Math.Min(pedidoDoServidor, 120);
-                        parte.Close();
-                        Registro.Log("servidor ocupado (" + recusa + ") em " + nome + ": esperando " + wait + " s");
+                        if (int.TryParse(resposta.Headers["Retry-After"], out pedidoDoServidor) && pedidoDoServidor > 0)
+                            espera = Math.Min(pedidoDoServidor, 120);
+                        resposta.Close();
+                        Registro.Log("servidor ocupado (" + recusa + ") em " + nome + ": esperando " + espera + " s");
                         aviso("O servidor pediu um minutinho — já continua");
-                        for (int i = 0; i < wait * 10 && !cancelado(); i++) System.Threading.Thread.Sleep(100);
+                        for (int i = 0; i < espera * 10 && !cancelado(); i++) System.Threading.Thread.Sleep(100);
                         continue;
                     }
 
                     Registro.Log("falha baixando " + nome + " (tentativa " + (falhas + 1) + "): " + e.Message);
                     if (++falhas >= 3) throw;
-                    if (parte != null) parte.Close();
+                    if (resposta != null) resposta.Close();
                     System.Threading.Thread.Sleep(1500 * falhas);
                 }
             }
