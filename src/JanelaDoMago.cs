@@ -153,10 +153,10 @@ namespace MagoInstalador
             var img = new BitmapImage();
             // The resource is copied into memory and loaded with OnLoad, so the image no longer
             // depends on the resource stream once it is disposed.
-            using (Stream pedaco = Assembly.GetExecutingAssembly().GetManifestResourceStream("mago.png"))
+            using (Stream recurso = Assembly.GetExecutingAssembly().GetManifestResourceStream("mago.png"))
             {
                 var memoria = new MemoryStream();
-                pedaco.CopyTo(memoria);
+                recurso.CopyTo(memoria);
                 memoria.Position = 0;
                 img.BeginInit();
                 img.CacheOption = BitmapCacheOption.OnLoad;
@@ -169,9 +169,9 @@ namespace MagoInstalador
             return img;
         }
 
-        static System.Windows.Controls.Image ImagemDoLogo(double lado)
+        static Image ImagemDoLogo(double lado)
         {
-            var img = new System.Windows.Controls.Image
+            var img = new Image
             {
                 Source = Logo(), Width = lado, Height = lado,
                 HorizontalAlignment = HorizontalAlignment.Center
@@ -351,7 +351,7 @@ namespace MagoInstalador
             var dur = TimeSpan.FromMilliseconds(260);
             var suave = new CubicEase { EasingMode = EasingMode.EaseOut };
             tela.BeginAnimation(OpacityProperty, new DoubleAnimation(1, dur) { EasingFunction = suave });
-            ((TranslateTransform)tela.RenderTransform).BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(0, dur) { EasingFunction = suave });
+            tela.RenderTransform.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(0, dur) { EasingFunction = suave });
 
             if (antiga != null)
             {
@@ -581,7 +581,7 @@ namespace MagoInstalador
             linha.MouseLeftButtonUp += (o, e) =>
             {
                 v = !v;
-                caixa.Background = v ? new SolidColorBrush(OURO) : (Brush)Brushes.Transparent;
+                caixa.Background = v ? new SolidColorBrush(OURO) : Brushes.Transparent;
                 caixa.BorderBrush = new SolidColorBrush(v ? OURO : APAGADO);
                 marca.Visibility = v ? Visibility.Visible : Visibility.Hidden;
                 mudou(v);
