@@ -91,10 +91,9 @@ namespace MagoInstalador
             if (eu.StartsWith(temp, StringComparison.OrdinalIgnoreCase))
                 return false;
 
-            string copia;
             try
             {
-                copia = Path.Combine(temp, "MagoInstalador-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe");
+                var copia = Path.Combine(temp, "MagoInstalador-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe");
                 File.Copy(eu, copia, true);
 
                 var argumentos = new StringBuilder();
